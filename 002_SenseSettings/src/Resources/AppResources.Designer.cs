@@ -66,6 +66,15 @@ namespace SenseSettings.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Location setting changed. Check places visited in motion data settings..
+        /// </summary>
+        public static string LocationChangedToastText {
+            get {
+                return ResourceManager.GetString("LocationChangedToastText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to OK.
         /// </summary>
         public static string NLMotionDataAcceptButtonText {

@@ -1,0 +1,20 @@
+namespace SenseSettings
+{
+    public partial class App : System.Windows.Application
+    {
+        private bool _contentLoaded;
+
+        [System.Diagnostics.DebuggerNonUserCode]
+        public void InitializeComponent()
+        {
+            if (_contentLoaded)
+            {
+                return;
+            }
+
+            _contentLoaded = true;
+
+            System.Windows.Application.LoadComponent(this, new System.Uri("/SenseSettings;component/App.xaml", System.UriKind.Relative));
+        }
+    }
+}
