@@ -30,7 +30,7 @@ namespace SenseSettings
     public class MainPage : PhoneApplicationPage
     {
         internal static string FUE_TASK_NAME = "FueTask";
-        internal static string FUE_ENTRY_POINT = "SenseSettingsBackgroundTask.FueTask";
+        internal static string FUE_ENTRY_POINT = "SenseSettingsBackgroundTask.SenseUpdateCheckTask";
         internal static uint FUE_TIMEOUT = 240;
 
         internal const string SENSE_SERVICE_VERSION = "SenseServiceVersion";

@@ -1017,11 +1017,17 @@ namespace SenseSettings
         }
 
         internal static string SENSE_API_STATE_CHANGED_TRIGGER_NAME = SenseTrigger.SenseApiStateChanged;
-        internal static string SENSE_API_STATE_CHANGED_ENTRY_POINT = "SenseSettingsBackgroundTask.SenseApiStateChangedTask";
+        internal static string SENSE_API_STATE_CHANGED_ENTRY_POINT = "SenseSettingsBackgroundTask.LocationSettingsTask";
         internal static string SENSE_API_STATE_CHANGED_TASK_NAME   = "SenseApiStateTask";
 
+        internal static uint SERVICE_UPDATER_TIMEOUT = 1440;
+        internal static string SERVICE_UPDATER_TASK_NAME = "ServiceUpdaterTask";
+        internal static string SERVICE_UPDATER_ENTRY_POINT = "SenseSettingsBackgroundTask.ServiceUpdaterTask";
+
         public static async Task<bool> RegisterBackgroundTasks() {
-            return await RegisterBackgroundTask(SENSE_API_STATE_CHANGED_TRIGGER_NAME, SENSE_API_STATE_CHANGED_TASK_NAME, SENSE_API_STATE_CHANGED_ENTRY_POINT);
+            bool registered = await RegisterBackgroundTask(SENSE_API_STATE_CHANGED_TRIGGER_NAME, SENSE_API_STATE_CHANGED_TASK_NAME, SENSE_API_STATE_CHANGED_ENTRY_POINT);
+            // The service updater checks the bundled update list once a day.
+            return await RegisterTimedBackgroundTask(SERVICE_UPDATER_TIMEOUT, SERVICE_UPDATER_TASK_NAME, SERVICE_UPDATER_ENTRY_POINT) && registered;
         }
 
         static async Task<bool> RegisterBackgroundTask(String triggerName, String taskName, String taskEntryPoint)
@@ -1079,7 +1085,7 @@ namespace SenseSettings
         /// </summary>
         internal static uint FUE_TIMEOUT = 240;
         internal static string FUE_TASK_NAME = "FueTask";
-        internal static string FUE_ENTRY_POINT = "SenseSettingsBackgroundTask.FueTask";
+        internal static string FUE_ENTRY_POINT = "SenseSettingsBackgroundTask.SenseUpdateCheckTask";
 
         static async Task<bool> RegisterTimedBackgroundTask(uint freshnessTime, String taskName, String taskEntryPoint)
         {
@@ -1433,8 +1439,9 @@ namespace SenseSettings
             public void UpdateAppsList()
             {
                 pp.AppsNum.Text = AppResources.NLMotionDataAppsInstalled.Replace("{0}", apps.Count.ToString());
-                // The tap handler is added on every refresh, so AppsButton_Click runs once for
-                // each refresh that has happened.
+                // Removed first, so that every refresh leaves one handler and a tap opens the
+                // apps page once.
+                pp.AppsPanel.Tap -= pp.AppsButton_Click;
                 pp.AppsPanel.Tap += pp.AppsButton_Click;
             }
         }

@@ -94,6 +94,8 @@ namespace PhoneSdk
             Frame = null;
             _ui.Clear();
             SynchronizationContext.SetSynchronizationContext(_ui);
+            // The phone's worker threads are at hand at once, as the app's background work expects.
+            ThreadPool.SetMinThreads(Math.Max(Environment.ProcessorCount, 8), Math.Max(Environment.ProcessorCount, 8));
         }
 
         /// <summary>
@@ -324,7 +326,13 @@ namespace PhoneSdk
                 }
                 else
                 {
-                    ((UIElement)target).RaiseTap(new System.Windows.Input.GestureEventArgs());
+                    // Text inside a text box taps the box.
+                    var element = target;
+                    while (!(element is UIElement))
+                    {
+                        element = element.LogicalParent;
+                    }
+                    ((UIElement)element).RaiseTap(new System.Windows.Input.GestureEventArgs());
                 }
             });
             Pump();
