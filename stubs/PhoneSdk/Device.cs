@@ -201,16 +201,22 @@ namespace PhoneSdk
             PhoneHost.Event("tile: " + title);
         }
 
-        // After the restart the service runs the version that was installed into the registry.
         internal static void Reboot()
         {
             RebootRequested = true;
+            PhoneHost.Event("device reboot requested");
+        }
+
+        // A requested reboot is done when the phone starts again: the service then runs the
+        // version that was installed into the registry.
+        internal static void Boot()
+        {
             string installed;
-            if (Registry.TryGetValue(RegistryKey(SENSE_PLUGIN_PATH, "Version"), out installed))
+            if (RebootRequested && Registry.TryGetValue(RegistryKey(SENSE_PLUGIN_PATH, "Version"), out installed))
             {
                 ServiceVersion = installed;
             }
-            PhoneHost.Event("device reboot requested");
+            RebootRequested = false;
         }
     }
 }

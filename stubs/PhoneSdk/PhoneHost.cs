@@ -81,6 +81,7 @@ namespace PhoneSdk
         /// </summary>
         public static void Start(string dataFolder)
         {
+            Device.Boot();
             DataFolder = Path.GetFullPath(dataFolder);
             Directory.CreateDirectory(DataFolder);
             InstallFolder = AppContext.BaseDirectory;
