@@ -12,6 +12,30 @@ using SenseInternalPRT;
 using Windows.ApplicationModel.Background;
 using Windows.Devices.Geolocation;
 
+namespace PhoneSdk
+{
+    /// <summary>
+    /// The device's event log, which both logging components write to.
+    /// </summary>
+    public abstract class DeviceLogWriter
+    {
+        public void LogInfo(string message)
+        {
+            Device.Log.Add("info: " + message);
+        }
+
+        public void LogWarning(string message)
+        {
+            Device.Log.Add("warning: " + message);
+        }
+
+        public void LogError(string message)
+        {
+            Device.Log.Add("error: " + message);
+        }
+    }
+}
+
 namespace Lumia.Sense
 {
     public enum Activity
@@ -28,9 +52,7 @@ namespace Lumia.Sense
 
     public enum SenseError
     {
-        GeneralFailure,
-        SenseDisabled,
-        LocationDisabled
+        GeneralFailure
     }
 
     public sealed class MotionDataSettings
@@ -271,7 +293,7 @@ namespace SenseInternalPRT
 
 namespace SenseSettingsPRT
 {
-    public sealed class CETWLogging
+    public sealed class CETWLogging : DeviceLogWriter
     {
         private static readonly CETWLogging _instance = new CETWLogging();
 
@@ -279,48 +301,18 @@ namespace SenseSettingsPRT
         {
             return _instance;
         }
-
-        public void LogInfo(string message)
-        {
-            Device.Log.Add("info: " + message);
-        }
-
-        public void LogWarning(string message)
-        {
-            Device.Log.Add("warning: " + message);
-        }
-
-        public void LogError(string message)
-        {
-            Device.Log.Add("error: " + message);
-        }
     }
 }
 
 namespace ServiceUpdaterComponent
 {
-    public sealed class EtwLogging
+    public sealed class EtwLogging : DeviceLogWriter
     {
         private static readonly EtwLogging _instance = new EtwLogging();
 
         public static EtwLogging Instance()
         {
             return _instance;
-        }
-
-        public void LogInfo(string message)
-        {
-            Device.Log.Add("info: " + message);
-        }
-
-        public void LogWarning(string message)
-        {
-            Device.Log.Add("warning: " + message);
-        }
-
-        public void LogError(string message)
-        {
-            Device.Log.Add("error: " + message);
         }
     }
 

@@ -230,18 +230,12 @@ namespace Microsoft.Phone.Controls
                 {
                     return;
                 }
-                var removed = SelectedItem;
                 _selectedIndex = value;
                 if (SelectionChanged != null)
                 {
-                    SelectionChanged(this, new SelectionChangedEventArgs(new[] { removed }, new[] { SelectedItem }));
+                    SelectionChanged(this, new SelectionChangedEventArgs());
                 }
             }
-        }
-
-        public object SelectedItem
-        {
-            get { return _selectedIndex >= 0 && _selectedIndex < Items.Count ? Items[_selectedIndex] : null; }
         }
 
         public event SelectionChangedEventHandler SelectionChanged;

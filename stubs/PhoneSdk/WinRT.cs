@@ -304,7 +304,6 @@ namespace Windows.Devices.Geolocation
     {
         public double Latitude;
         public double Longitude;
-        public double Altitude;
     }
 
     public sealed class Geopoint
@@ -463,11 +462,9 @@ namespace Windows.ApplicationModel.Background
         public DeviceManufacturerNotificationTrigger(string triggerQualifier, bool oneShot)
         {
             TriggerQualifier = triggerQualifier;
-            OneShot = oneShot;
         }
 
         public string TriggerQualifier { get; private set; }
-        public bool OneShot { get; private set; }
     }
 
     public interface IBackgroundCondition
@@ -483,12 +480,10 @@ namespace Windows.ApplicationModel.Background
 
     public sealed class SystemCondition : IBackgroundCondition
     {
+        // The user counts as present.
         public SystemCondition(SystemConditionType conditionType)
         {
-            ConditionType = conditionType;
         }
-
-        public SystemConditionType ConditionType { get; private set; }
     }
 
     public interface IBackgroundTaskRegistration

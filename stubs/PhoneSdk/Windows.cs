@@ -207,7 +207,6 @@ namespace System.Windows
         }
 
         public Exception ExceptionObject { get; private set; }
-        public bool Handled { get; set; }
     }
 
     /// <summary>
@@ -358,11 +357,6 @@ namespace System.Windows
         public ResourceDictionary Resources
         {
             get { return _resources; }
-        }
-
-        public DependencyObject Parent
-        {
-            get { return LogicalParent; }
         }
 
         // The set width, else the parent's width less this element's margins.
@@ -603,7 +597,6 @@ namespace System.Windows.Navigation
 
         public Uri Uri { get; private set; }
         public Exception Exception { get; private set; }
-        public bool Handled { get; set; }
     }
 
     public class JournalEntry
@@ -719,7 +712,6 @@ namespace System.Windows.Controls
 
     public class HyperlinkButton : ButtonBase
     {
-        public Uri NavigateUri { get; set; }
     }
 
     public class UIElementCollection : ElementCollection<UIElement>
@@ -859,14 +851,6 @@ namespace System.Windows.Controls
 
     public class SelectionChangedEventArgs : RoutedEventArgs
     {
-        public SelectionChangedEventArgs(IList removedItems, IList addedItems)
-        {
-            RemovedItems = removedItems;
-            AddedItems = addedItems;
-        }
-
-        public IList RemovedItems { get; private set; }
-        public IList AddedItems { get; private set; }
     }
 
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
@@ -1027,10 +1011,7 @@ namespace System.Windows.Media
     {
         public FontFamily(string familyName)
         {
-            Source = familyName;
         }
-
-        public string Source { get; private set; }
     }
 
     public enum Stretch
