@@ -176,7 +176,7 @@ namespace Phone
                 var map = labelled.Value as Map;
                 if (map != null)
                 {
-                    lines.AddRange(DescribeMap(map).Select((text, i) => new KeyValuePair<string, string>(labelled.Key + "." + i, text)));
+                    lines.AddRange(DescribeMap(map).Select(part => new KeyValuePair<string, string>(labelled.Key + "." + part.Key, part.Value)));
                     continue;
                 }
                 string description = Describe(labelled.Value);
@@ -240,28 +240,36 @@ namespace Phone
             return element.Opacity != 1 ? " opacity " + Round(element.Opacity) : "";
         }
 
-        private static IEnumerable<string> DescribeMap(Map map)
+        // Each part of the map under its own key: view, route, circle, layer1...
+        private static IEnumerable<KeyValuePair<string, string>> DescribeMap(Map map)
         {
             if (map.View != null)
             {
-                yield return "map view centred at " + Place(map.View.Center.Latitude, map.View.Center.Longitude) + ", " + Round(map.View.WidthInDegrees, 4) + " degrees wide";
+                yield return Part("view", "centred at " + Place(map.View.Center.Latitude, map.View.Center.Longitude) + ", " + Round(map.View.WidthInDegrees, 4) + " degrees wide");
             }
             foreach (var line in map.MapElements.OfType<MapPolyline>())
             {
-                yield return "route line through " + string.Join(" ", line.Path.Select(p => Place(p.Latitude, p.Longitude)));
+                yield return Part("route", "line through " + string.Join(" ", line.Path.Select(p => Place(p.Latitude, p.Longitude))));
             }
             foreach (var circle in map.MapElements.OfType<MapPolygon>())
             {
-                double latitude = circle.Path.Average(p => p.Latitude);
-                double longitude = circle.Path.Average(p => p.Longitude);
-                yield return "accuracy circle around " + Place(latitude, longitude) + ", radius " + Round(Metres(latitude, longitude, circle.Path[0].Latitude, circle.Path[0].Longitude)) + " m";
+                // The ring's last point repeats its first.
+                var ring = circle.Path.Take(circle.Path.Count - 1).ToList();
+                double latitude = ring.Average(p => p.Latitude);
+                double longitude = ring.Average(p => p.Longitude);
+                yield return Part("circle", "accuracy circle around " + Place(latitude, longitude) + ", radius " + Round(Metres(latitude, longitude, ring[0].Latitude, ring[0].Longitude)) + " m");
             }
             int number = 0;
             foreach (var layer in map.Layers)
             {
-                yield return "layer " + ++number + ": " + layer.Count + " marks " +
-                    string.Join(" ", layer.Select(o => Place(o.GeoCoordinate.Latitude, o.GeoCoordinate.Longitude)).Distinct());
+                yield return Part("layer" + ++number, (layer.Count + " marks " +
+                    string.Join(" ", layer.Select(o => Place(o.GeoCoordinate.Latitude, o.GeoCoordinate.Longitude)).Distinct())).TrimEnd());
             }
+        }
+
+        private static KeyValuePair<string, string> Part(string key, string text)
+        {
+            return new KeyValuePair<string, string>(key, text);
         }
 
         private static string Place(double latitude, double longitude)
