@@ -100,17 +100,17 @@ namespace Phone
         {
             var buttons = PhoneHost.Dialog.Buttons;
             int index;
+            if (!int.TryParse(line, out index))
+            {
+                index = Array.FindIndex(buttons, b => string.Equals(b, line, StringComparison.OrdinalIgnoreCase));
+            }
             if (line == "back")
             {
                 PhoneHost.Answer(null);
             }
-            else if (int.TryParse(line, out index) && index >= 0 && index < buttons.Length)
+            else if (index >= 0 && index < buttons.Length)
             {
                 PhoneHost.Answer(index);
-            }
-            else if (buttons.Any(b => string.Equals(b, line, StringComparison.OrdinalIgnoreCase)))
-            {
-                PhoneHost.Answer(Array.FindIndex(buttons, b => string.Equals(b, line, StringComparison.OrdinalIgnoreCase)));
             }
             else
             {

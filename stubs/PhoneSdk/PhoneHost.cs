@@ -362,7 +362,7 @@ namespace PhoneSdk
         {
             Post(() =>
             {
-                foreach (var geolocator in Geolocators.Distinct().ToList())
+                foreach (var geolocator in Geolocators.ToList())
                 {
                     geolocator.Report(latitude, longitude, accuracy);
                 }

@@ -363,7 +363,10 @@ namespace Windows.Devices.Geolocation
             add
             {
                 _positionChanged += value;
-                PhoneHost.Geolocators.Add(this);
+                if (!PhoneHost.Geolocators.Contains(this))
+                {
+                    PhoneHost.Geolocators.Add(this);
+                }
             }
             remove
             {

@@ -498,7 +498,10 @@ namespace System.Windows.Threading
         {
             DueMinutes = PhoneHost.Minutes + Interval.TotalMinutes;
             IsEnabled = true;
-            PhoneHost.Timers.Add(this);
+            if (!PhoneHost.Timers.Contains(this))
+            {
+                PhoneHost.Timers.Add(this);
+            }
         }
 
         public void Stop()
@@ -753,8 +756,6 @@ namespace System.Windows.Controls
 
     public class Grid : Panel
     {
-        private static readonly Dictionary<UIElement, int> _columns = new Dictionary<UIElement, int>();
-
         public Grid()
         {
             RowDefinitions = new List<RowDefinition>();
@@ -764,15 +765,9 @@ namespace System.Windows.Controls
         public List<RowDefinition> RowDefinitions { get; private set; }
         public List<ColumnDefinition> ColumnDefinitions { get; private set; }
 
+        // Nothing is laid out, so the column is not kept.
         public static void SetColumn(UIElement element, int value)
         {
-            _columns[element] = value;
-        }
-
-        public static int GetColumn(UIElement element)
-        {
-            int column;
-            return _columns.TryGetValue(element, out column) ? column : 0;
         }
     }
 
@@ -783,17 +778,9 @@ namespace System.Windows.Controls
 
     public class Canvas : Panel
     {
-        private static readonly Dictionary<UIElement, double> _lefts = new Dictionary<UIElement, double>();
-
+        // Nothing is laid out, so the position is not kept.
         public static void SetLeft(UIElement element, double length)
         {
-            _lefts[element] = length;
-        }
-
-        public static double GetLeft(UIElement element)
-        {
-            double left;
-            return _lefts.TryGetValue(element, out left) ? left : 0;
         }
     }
 
