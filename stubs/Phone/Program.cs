@@ -38,7 +38,8 @@ namespace Phone
             PhoneHost.Launch();
             Report(false);
             string line;
-            while (!PhoneHost.Terminated && (line = Console.ReadLine()) != null)
+            // The phone goes on after the app has ended, until quit.
+            while ((line = Console.ReadLine()) != null)
             {
                 line = line.Trim();
                 if (line.Length == 0)
@@ -64,23 +65,33 @@ namespace Phone
         {
             string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             string rest = line.Substring(words[0].Length).Trim();
+            // The commands that need the app on show.
+            string away = PhoneHost.Terminated ? "the app isn't open" : PhoneHost.InBackground ? "the app is in the background; back brings it back" : null;
             try
             {
                 switch (words[0])
                 {
                     case "show":
-                        return null;
+                        return away;
                     case "tap":
-                        return PhoneHost.Tap(rest);
+                        return away ?? PhoneHost.Tap(rest);
                     case "pick":
-                        return PhoneHost.Pick(words[1], int.Parse(words[2]));
+                        return away ?? PhoneHost.Pick(words[1], int.Parse(words[2]));
                     case "back":
+                        if (PhoneHost.Terminated)
+                        {
+                            return away;
+                        }
                         PhoneHost.Back();
                         return null;
                     case "location":
                         PhoneHost.SetLocation(words[1] == "on");
                         return null;
                     case "position":
+                        if (away != null)
+                        {
+                            return away;
+                        }
                         PhoneHost.SetPosition(Number(words[1]), Number(words[2]), Number(words[3]));
                         return null;
                     case "time":
@@ -131,8 +142,10 @@ namespace Phone
                 Console.WriteLine("  * " + text);
             }
             _eventsShown = PhoneHost.Events.Count;
-            if (PhoneHost.Terminated)
+            if (PhoneHost.Terminated || PhoneHost.InBackground)
             {
+                // The page is printed whole when it shows again.
+                _shownPage = null;
                 return;
             }
             var page = PhoneHost.Page;

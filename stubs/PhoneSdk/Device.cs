@@ -207,12 +207,12 @@ namespace PhoneSdk
             PhoneHost.Event("device reboot requested");
         }
 
-        // A requested reboot is done when the phone starts again: the service then runs the
-        // version that was installed into the registry.
+        // The requested reboot: the service then runs the version that was installed into the
+        // registry.
         internal static void Boot()
         {
             string installed;
-            if (RebootRequested && Registry.TryGetValue(RegistryKey(SENSE_PLUGIN_PATH, "Version"), out installed))
+            if (Registry.TryGetValue(RegistryKey(SENSE_PLUGIN_PATH, "Version"), out installed))
             {
                 ServiceVersion = installed;
             }

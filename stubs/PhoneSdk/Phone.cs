@@ -177,6 +177,24 @@ namespace Microsoft.Phone.Controls
             page.InvokeNavigatedTo(e);
             PhoneHost.Post(page.RaiseLoaded);
         }
+
+        // The app goes to the background: its page is left for another app.
+        internal void LeaveForBackground()
+        {
+            ((PhoneApplicationPage)Content).InvokeNavigatedFrom(new NavigationEventArgs(null, new Uri("app://external/"), NavigationMode.New, false));
+        }
+
+        // Back from the background: the page is navigated to again, not by the app.
+        internal void ReturnFromBackground()
+        {
+            var page = (PhoneApplicationPage)Content;
+            var e = new NavigationEventArgs(page, _source, NavigationMode.Back, false);
+            if (Navigated != null)
+            {
+                Navigated(this, e);
+            }
+            page.InvokeNavigatedTo(e);
+        }
     }
 
     public class TransitionFrame : PhoneApplicationFrame
@@ -399,6 +417,23 @@ namespace Microsoft.Phone.Shell
             if (Closing != null)
             {
                 Closing(this, new ClosingEventArgs());
+            }
+        }
+
+        internal void RaiseDeactivated()
+        {
+            if (Deactivated != null)
+            {
+                Deactivated(this, new DeactivatedEventArgs());
+            }
+        }
+
+        // A dormant app comes back with its instance.
+        internal void RaiseActivated()
+        {
+            if (Activated != null)
+            {
+                Activated(this, new ActivatedEventArgs { IsApplicationInstancePreserved = true });
             }
         }
     }

@@ -51,7 +51,9 @@ namespace PhoneSdk
         // threads lands well within it.
         private const int IDLE_MS = 100;
 
-        private static readonly UiContext _ui = new UiContext();
+        private static readonly UiContext _ui = new UiContext(true);
+        // Background tasks run apart from the app, so their work goes on after the app has ended.
+        private static readonly UiContext _tasks = new UiContext(false);
         private static readonly List<PendingDialog> _dialogs = new List<PendingDialog>();
 
         internal static PhoneApplicationFrame Frame;
@@ -64,6 +66,7 @@ namespace PhoneSdk
         public static string DataFolder { get; private set; }
         public static double Minutes { get; private set; }
         public static bool Terminated { get; private set; }
+        public static bool InBackground { get; private set; }
 
         public static PhoneApplicationPage Page
         {
@@ -81,7 +84,6 @@ namespace PhoneSdk
         /// </summary>
         public static void Start(string dataFolder)
         {
-            Device.Boot();
             DataFolder = Path.GetFullPath(dataFolder);
             Directory.CreateDirectory(DataFolder);
             InstallFolder = AppContext.BaseDirectory;
@@ -92,8 +94,9 @@ namespace PhoneSdk
             BackgroundTaskRegistration.Registered.Clear();
             Minutes = 0;
             Terminated = false;
+            InBackground = false;
             Frame = null;
-            _ui.Clear();
+            UiContext.Clear();
             SynchronizationContext.SetSynchronizationContext(_ui);
             // The phone's worker threads are at hand at once, as the app's background work expects.
             ThreadPool.SetMinThreads(Math.Max(Environment.ProcessorCount, 8), Math.Max(Environment.ProcessorCount, 8));
@@ -120,6 +123,11 @@ namespace PhoneSdk
             _ui.Post(state => action(), null);
         }
 
+        private static void PostTask(Action action)
+        {
+            _tasks.Post(state => action(), null);
+        }
+
         /// <summary>
         /// Runs the UI thread's work until it stays idle.
         /// </summary>
@@ -128,22 +136,24 @@ namespace PhoneSdk
             SynchronizationContext.SetSynchronizationContext(_ui);
             do
             {
-                Action next;
-                while (_ui.TryTake(out next))
+                KeyValuePair<UiContext, Action> next;
+                while (UiContext.TryTake(out next))
                 {
-                    Execute(next);
+                    Execute(next.Key, next.Value);
                 }
             }
-            while (_ui.WaitForWork(IDLE_MS));
+            while (UiContext.WaitForWork(IDLE_MS));
         }
 
-        private static void Execute(Action action)
+        private static void Execute(UiContext context, Action action)
         {
             // A terminated app runs nothing more.
-            if (Terminated)
+            if (Terminated && context.ForApp)
             {
                 return;
             }
+            // Awaits inside come back to the same context.
+            SynchronizationContext.SetSynchronizationContext(context);
             try
             {
                 action();
@@ -151,10 +161,14 @@ namespace PhoneSdk
             catch (Exception ex)
             {
                 Event("unhandled exception: " + ex.GetBaseException().Message);
-                if (Application.Current != null)
+                if (context.ForApp && Application.Current != null)
                 {
                     Application.Current.RaiseUnhandledException(ex);
                 }
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(_ui);
             }
         }
 
@@ -168,6 +182,20 @@ namespace PhoneSdk
             Terminated = true;
             _dialogs.Clear();
             Event(reason);
+        }
+
+        /// <summary>
+        /// Launching a URI or another app sends this app to the background.
+        /// </summary>
+        internal static void SendToBackground()
+        {
+            Post(() =>
+            {
+                InBackground = true;
+                Frame.LeaveForBackground();
+                PhoneApplicationService.Current.RaiseDeactivated();
+                Event("app in the background");
+            });
         }
 
         internal static void ShowDialog(PendingDialog dialog)
@@ -201,11 +229,23 @@ namespace PhoneSdk
         }
 
         /// <summary>
-        /// The back key: it closes an open dialog, else the page may cancel it, else it goes back
-        /// or closes the app.
+        /// The back key: it brings the app back from the background, closes an open dialog, else
+        /// the page may cancel it, else it goes back or closes the app.
         /// </summary>
         public static void Back()
         {
+            if (InBackground)
+            {
+                Post(() =>
+                {
+                    InBackground = false;
+                    Event("app back from the background");
+                    PhoneApplicationService.Current.RaiseActivated();
+                    Frame.ReturnFromBackground();
+                });
+                Pump();
+                return;
+            }
             if (Dialog != null)
             {
                 Answer(null);
@@ -275,7 +315,8 @@ namespace PhoneSdk
         {
             var labelled = Labelled();
             var match = labelled.FirstOrDefault(l => l.Key == name).Value;
-            return match ?? labelled.Select(l => l.Value).FirstOrDefault(e => (e is TextBlock || e is ButtonBase || e is Hyperlink) && IsShown(e) && TextOf(e).Trim() == name);
+            return match ?? labelled.Select(l => l.Value).FirstOrDefault(e => (e is TextBlock || e is ButtonBase || e is Hyperlink) && IsShown(e) &&
+                (e is Hyperlink ? TextOf(e).Trim('[', ']') : TextOf(e).Trim()) == name);
         }
 
         public static bool IsShown(DependencyObject element)
@@ -354,7 +395,8 @@ namespace PhoneSdk
 
         public static void SetLocation(bool enabled)
         {
-            Post(() => Device.SetLocation(enabled));
+            // The phone's setting, changed outside the app.
+            PostTask(() => Device.SetLocation(enabled));
             Pump();
         }
 
@@ -371,10 +413,17 @@ namespace PhoneSdk
         }
 
         /// <summary>
-        /// Moves the clock on: due timers tick and due timed tasks run.
+        /// Moves the clock on: a requested reboot happens first, then due timers tick and due
+        /// timed tasks run.
         /// </summary>
         public static void AdvanceTime(double minutes)
         {
+            if (Device.RebootRequested)
+            {
+                // The reboot closes the app; registered tasks stay.
+                Terminate("phone restarted");
+                Device.Boot();
+            }
             Minutes += minutes;
             Post(() =>
             {
@@ -385,6 +434,9 @@ namespace PhoneSdk
                         timer.RaiseTick();
                     }
                 }
+            });
+            PostTask(() =>
+            {
                 foreach (BackgroundTaskRegistration registration in BackgroundTaskRegistration.Registered.Values.ToList())
                 {
                     var trigger = registration.Trigger as TimeTrigger;
@@ -409,7 +461,7 @@ namespace PhoneSdk
                 var trigger = registration.Trigger as DeviceManufacturerNotificationTrigger;
                 if (trigger != null && trigger.TriggerQualifier == qualifier)
                 {
-                    Post(() => StartTask(registration.Name, registration.EntryPoint));
+                    PostTask(() => StartTask(registration.Name, registration.EntryPoint));
                 }
             }
         }
@@ -420,7 +472,7 @@ namespace PhoneSdk
         /// </summary>
         public static void RunTask(string entryPoint)
         {
-            Post(() => StartTask(entryPoint.Substring(entryPoint.LastIndexOf('.') + 1), entryPoint));
+            PostTask(() => StartTask(entryPoint.Substring(entryPoint.LastIndexOf('.') + 1), entryPoint));
             Pump();
         }
 
@@ -491,14 +543,24 @@ namespace PhoneSdk
             return "";
         }
 
+        /// <summary>
+        /// One of the two contexts that share the UI thread's queue: the app's, or the tasks'.
+        /// </summary>
         private sealed class UiContext : SynchronizationContext
         {
-            private readonly ConcurrentQueue<Action> _queue = new ConcurrentQueue<Action>();
-            private readonly AutoResetEvent _posted = new AutoResetEvent(false);
+            private static readonly ConcurrentQueue<KeyValuePair<UiContext, Action>> _queue = new ConcurrentQueue<KeyValuePair<UiContext, Action>>();
+            private static readonly AutoResetEvent _posted = new AutoResetEvent(false);
+
+            internal readonly bool ForApp;
+
+            internal UiContext(bool forApp)
+            {
+                ForApp = forApp;
+            }
 
             public override void Post(SendOrPostCallback callback, object state)
             {
-                _queue.Enqueue(() => callback(state));
+                _queue.Enqueue(new KeyValuePair<UiContext, Action>(this, () => callback(state)));
                 _posted.Set();
             }
 
@@ -507,20 +569,20 @@ namespace PhoneSdk
                 return this;
             }
 
-            internal bool TryTake(out Action action)
+            internal static bool TryTake(out KeyValuePair<UiContext, Action> work)
             {
-                return _queue.TryDequeue(out action);
+                return _queue.TryDequeue(out work);
             }
 
-            internal bool WaitForWork(int milliseconds)
+            internal static bool WaitForWork(int milliseconds)
             {
                 return _posted.WaitOne(milliseconds);
             }
 
-            internal void Clear()
+            internal static void Clear()
             {
-                Action action;
-                while (_queue.TryDequeue(out action))
+                KeyValuePair<UiContext, Action> work;
+                while (_queue.TryDequeue(out work))
                 {
                 }
                 _posted.Reset();

@@ -233,6 +233,7 @@ namespace Windows.ApplicationModel
         public void Launch(string parameters)
         {
             PhoneHost.Event("app launched: " + Id.Name);
+            PhoneHost.SendToBackground();
         }
     }
 }
@@ -293,6 +294,7 @@ namespace Windows.System
         public static Task<bool> LaunchUriAsync(Uri uri)
         {
             PhoneHost.Event("uri launched: " + uri);
+            PhoneHost.SendToBackground();
             return Task.FromResult(true);
         }
     }

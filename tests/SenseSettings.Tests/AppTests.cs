@@ -112,8 +112,17 @@ namespace SenseSettings.Tests
             var places = TestPhone.Find<ToggleSwitch>("PlacesVisitedSwitch");
             Assert.False(places.IsEnabled);
             Assert.False(places.IsChecked.Value);
-            Assert.Null(PhoneHost.Tap("LocationLinkLaunchLink"));
+            // The link is tapped by the text it shows; the app goes to the background meanwhile.
+            Assert.Null(PhoneHost.Tap(AppResources.NLMotionDataLocationLinkText));
             Assert.Contains("uri launched: ms-settings-location:", PhoneHost.Events);
+            Assert.True(PhoneHost.InBackground);
+
+            // Coming back refreshes the page in full.
+            PhoneHost.SetLocation(true);
+            PhoneHost.Back();
+            Assert.True(places.IsEnabled);
+            Assert.True(places.IsChecked.Value);
+            Assert.False(TestPhone.Shown("LocationLinkTextBox"));
         }
 
         [Fact]
@@ -194,6 +203,8 @@ namespace SenseSettings.Tests
             Assert.Equal(AppResources.NLMotionDataAppsSubtitleText, TestPhone.Find<TextBlock>("AppsDetailText").Text);
             PhoneHost.Tap("Step Counter");
             Assert.Contains("app launched: Step Counter", PhoneHost.Events);
+            PhoneHost.Back();
+            Assert.IsType<AppsPage>(PhoneHost.Page);
             PhoneHost.Back();
             Assert.IsType<MainPageV2>(PhoneHost.Page);
         }

@@ -99,6 +99,12 @@ namespace SenseSettings.Tests
             Assert.Equal("1.0.0.0", TestPhone.Settings["SenseServiceVersion"]);
             Assert.Contains(BackgroundTaskRegistration.Registered.Values.Cast<BackgroundTaskRegistration>(),
                 t => t.Name == "FueTask" && t.EntryPoint == "SenseSettingsBackgroundTask.SenseUpdateCheckTask");
+
+            // The restart happens when time moves on; the FUE task then sees the new version.
+            PhoneHost.AdvanceTime(240);
+            Assert.True(PhoneHost.Terminated);
+            Assert.Equal("1.1.0.0", Device.ServiceVersion);
+            Assert.True(TestPhone.Settings.ContainsKey("SenseServiceUpdateDate"));
         }
 
         [Fact]
