@@ -382,7 +382,9 @@ namespace SenseSettingsBackgroundTask
                         continue;
                     }
 
-                    Version os = new Version(majorOS, minorOS, 0, 0);
+                    // Build and revision stay undefined, so a device on the limit's own major and
+                    // minor passes a two-part limit.
+                    Version os = new Version(majorOS, minorOS);
                     if (os > serviceUpdate.MaxOs)
                     {
                         LogInfo("CheckServiceUpdates: Max OS doesn't match. Maximum = " +

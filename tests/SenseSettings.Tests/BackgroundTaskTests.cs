@@ -103,6 +103,7 @@ namespace SenseSettings.Tests
         [InlineData("Version='1.2.0.0' MaxVersion='1.0.0.0'", "", 0)]
         [InlineData("Version='1.2.0.0' MinOS='8.20'", "", 0)]
         [InlineData("Version='1.2.0.0' MaxOS='8.0'", "", 0)]
+        [InlineData("Version='1.2.0.0' MaxOS='8.10'", "", 1)]
         [InlineData("Version='1.2.0.0' MinOS='8.0'", "no OS", 0)]
         [InlineData("Version='1.2.0.0' MinAK='15000'", "", 0)]
         [InlineData("Version='1.2.0.0' MaxAK='13000'", "", 0)]
