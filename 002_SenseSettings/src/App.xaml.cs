@@ -35,8 +35,8 @@ namespace SenseSettings
         public static IList<Windows.ApplicationModel.Package> GetSenseApps(bool forceRefresh)
         {
             // Waits for any earlier build to finish before the list is read or replaced. This
-            // blocks the calling thread.
-            if (_getAppsTask != null)
+            // blocks the calling thread. A failed build was already reported to its own caller.
+            if (_getAppsTask != null && !_getAppsTask.IsFaulted)
                 _getAppsTask.Wait();
 
             // The package scan runs only on the first call or when a refresh is asked for. Other
@@ -138,7 +138,7 @@ namespace SenseSettings
 
         public static Version GetServiceVersionFromService()
         {
-            if (SenseApi != null)
+            if (SenseApi != null && SenseApi.SenseInterface != null)
             {
                 SenseInternalPRT.APIVersion v;
                 SenseApi.SenseInterface.GetAPIVersion(out v);

@@ -478,10 +478,10 @@ namespace SenseSettings
         \* will simply stay open with no effect on user's selection.                    */
         protected override void OnBackKeyPress(CancelEventArgs e)
         {
-            base.OnBackKeyPress(e);
-            // Stays set until the page is left. Any dialog dismissed by Back during this visit is
-            // then allowed to close.
+            // Set before the base call, which dismisses an open CustomMessageBox, and stays set
+            // until the page is left. Any dialog dismissed by Back during this visit may close.
             _backKeyPressed = true;
+            base.OnBackKeyPress(e);
         }
         /* Shows a dialog asking user's confirmation for turning off motion data logging */
         private void ShowMotionDataOffPopup()
@@ -873,8 +873,8 @@ namespace SenseSettings
                     // service.
                     if ((response != null) && (response.Value == 0))
                     {
-                        rebootStarted = true;
                         client.SystemReboot();
+                        rebootStarted = true;
 
                         // Navigation to the reboot page happens after the reboot request, so the
                         // UI shows a waiting page while the device goes down.

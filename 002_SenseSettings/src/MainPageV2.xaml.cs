@@ -452,10 +452,10 @@ namespace SenseSettings
 
         protected override void OnBackKeyPress(CancelEventArgs e)
         {
-            base.OnBackKeyPress(e);
-            // Set after the base call so the Dismissing handlers of an open CustomMessageBox can
-            // allow back-key dismissal. It is cleared again in OnNavigatingFrom.
+            // Set before the base call, which dismisses an open CustomMessageBox, so its
+            // Dismissing handlers allow back-key dismissal. It is cleared again in OnNavigatingFrom.
             _backKeyPressed = true;
+            base.OnBackKeyPress(e);
         }
 
         /// <summary>
@@ -982,8 +982,8 @@ namespace SenseSettings
                     // the app so the updated service is picked up on the next launch.
                     if (result.HasValue && result.Value == 0)
                     {
-                        rebooting = true;
                         dtc.SystemReboot();
+                        rebooting = true;
                         // Shows the reboot page while the system restart is in progress.
                         NavigationService.Navigate(new Uri("/RebootPage.xaml", UriKind.Relative));
                     }
@@ -1165,6 +1165,11 @@ namespace SenseSettings
             NavigationService.Navigate(new Uri("/AppsPage.xaml", UriKind.Relative));
             Logging.LogInfo("Apps page link clicked");
             App.AnalyticsUserLog("Apps page link clicked");
+        }
+
+        private void ActivitybarStoryboard_Completed(object sender, EventArgs e)
+        {
+            ActivityiconStoryboard.Begin();
         }
 
         async void ActiveTracksPicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -1426,12 +1431,10 @@ namespace SenseSettings
                     pp.ActivityCanvas.Children.Add(nodataBar);
                 }
 
-                // A new Completed handler is added on every refresh, so after several refreshes
-                // the icon storyboard is begun once per handler attached so far.
-                pp.ActivitybarStoryboard.Completed += (object oo, EventArgs ee) =>
-                    {
-                        pp.ActivityiconStoryboard.Begin();
-                    };
+                // Removed first, so that every refresh leaves one Completed handler and the icon
+                // storyboard is begun once.
+                pp.ActivitybarStoryboard.Completed -= pp.ActivitybarStoryboard_Completed;
+                pp.ActivitybarStoryboard.Completed += pp.ActivitybarStoryboard_Completed;
 
                 pp.ActivitybarStoryboard.Begin();
             }

@@ -1,5 +1,7 @@
 using Lumia.Sense;
 using Microsoft.Phone.Maps.Controls;
+using Microsoft.Xna.Framework.GamerServices;
+using SenseSettings.Resources;
 using System;
 using System.Device.Location;
 using System.Linq;
@@ -37,6 +39,7 @@ namespace SenseSettings
         #endregion
 
         MapLayer _meLayer;
+        Geolocator _geolocator;
 
         public RoutesPage()
         {
@@ -50,7 +53,11 @@ namespace SenseSettings
                 // Clears the route and the layers so the next visit redraws them from scratch.
                 _routeMap.MapElements.Clear();
                 _routeMap.Layers.Clear();
+                _dotsLayer.Clear();
             }
+            // The position is followed only while the page is on show.
+            if (_geolocator != null)
+                _geolocator.PositionChanged -= PositionChanged;
             if (ContentPanel.Children != null)
                 ContentPanel.Children.Clear();
         }
@@ -91,10 +98,13 @@ namespace SenseSettings
                 // Asks for the 24 hours up to now.
                 trackPoints = await _trackPointMonitor.GetTrackPointsAsync(DateTime.Now.AddDays(-1), TimeSpan.FromDays(1));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 // On failure the method returns before LayoutRoot becomes visible again, so after
-                // a New navigation the page stays collapsed.
+                // a New navigation the page stays collapsed; a message tells the user why.
+                Logging.LogError("RoutesPage.OnNavigatedTo(): track points unavailable", ex);
+                await MessageBoxExtensions.ShowMessageBoxAsync(AppResources.NLMotionDataRecentPlaces, AppResources.NLSensorCoreSDKWentWrongInfoText,
+                    new string[] { AppResources.NwwpDisplaytouchsettingsCloseButton }, MessageBoxIcon.Error);
                 return;
             }
 
@@ -157,7 +167,7 @@ namespace SenseSettings
             }
 
             // Resets the layers so repeated navigation does not stack duplicates. The dots layer
-            // is a field and keeps earlier dots.
+            // is a field, emptied when the page is left.
             if (_routeMap.Layers.Count != 0)
             {
                 _routeMap.Layers.Clear();
@@ -167,6 +177,7 @@ namespace SenseSettings
             _routeMap.Layers.Add(_meLayer);
 
             Geolocator geolocator = new Geolocator();
+            _geolocator = geolocator;
             // Reports after 1 m of movement; the interval is in milliseconds.
             geolocator.MovementThreshold = 1;
             geolocator.ReportInterval = 5;

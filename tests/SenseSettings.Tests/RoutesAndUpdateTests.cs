@@ -59,6 +59,11 @@ namespace SenseSettings.Tests
             PhoneHost.Tap("Ellipse1");
             Assert.Equal(60.171, map.View.Center.Latitude, 6);
             Assert.Equal(0.01, map.View.WidthInDegrees, 6);
+
+            // Once the page is left it no longer follows the position.
+            PhoneHost.Back();
+            PhoneHost.SetPosition(60.18, 24.96, 10);
+            Assert.Empty(map.MapElements);
         }
 
         [Fact]
@@ -79,6 +84,7 @@ namespace SenseSettings.Tests
             Device.Failing.Add("TrackPointMonitor");
             OpenRecentPlaces();
             Assert.False(TestPhone.Shown("LayoutRoot"));
+            Assert.Equal(AppResources.NLSensorCoreSDKWentWrongInfoText, PhoneHost.Dialog.Message);
         }
 
         [Fact]
@@ -123,6 +129,13 @@ namespace SenseSettings.Tests
             Assert.DoesNotContain(PhoneHost.Events, e => e.StartsWith("service update installed"));
             Assert.Equal(AppResources.NwwpMotionDatasRestartTitle, PhoneHost.Dialog.Caption);
             Assert.Null(TestPhone.Find<TextBlock>("AppsNum").Text);
+
+            // An unreachable service counts as the first version, so the prompt shows too.
+            TestPhone.Start();
+            Device.Failing.Add("InitializeRPC");
+            App.SenseApi = new SenseApi();
+            PhoneHost.Launch();
+            Assert.Equal(AppResources.NwwpMotionDatasRestartTitle, PhoneHost.Dialog.Caption);
         }
 
         [Fact]

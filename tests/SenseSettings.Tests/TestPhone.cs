@@ -27,6 +27,8 @@ namespace SenseSettings.Tests
             // The bundled list's version is installed and running.
             Device.ServiceVersion = "1.1.0.0";
             Device.Registry[SENSE_PLUGIN + "\\Version"] = "1.1.0.0";
+            // The app connects to the service once; each test has its own connection.
+            App.SenseApi = new SenseApi();
             PhoneHost.Start(Path.Combine(Path.GetTempPath(), "SenseSettings.Tests", Guid.NewGuid().ToString("N")));
         }
 
