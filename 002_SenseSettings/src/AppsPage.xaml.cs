@@ -7,7 +7,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
-using System.IO;
 using System.ComponentModel;
 
 namespace SenseSettings
@@ -48,9 +47,9 @@ namespace SenseSettings
                         container.Orientation = Orientation.Horizontal;
                         // The tapped panel's DataContext is the package, so the handler launches
                         // the app that row was built for.
-                        container.Tap += (oo, ee) =>
+                        container.Tap += (sender, args) =>
                         {
-                            ((oo as StackPanel).DataContext as Windows.ApplicationModel.Package).Launch(string.Empty);                            
+                            ((sender as StackPanel).DataContext as Windows.ApplicationModel.Package).Launch(string.Empty);                            
                         };
 
                         // Get Logo
@@ -114,12 +113,12 @@ namespace SenseSettings
             {
                 // Refreshes the cache off the UI thread; the page is not rebuilt, so changes
                 // appear on the next visit.
-                var Worker = new BackgroundWorker();
-                Worker.DoWork += (oo, ee) =>
+                var worker = new BackgroundWorker();
+                worker.DoWork += (sender, args) =>
                 {
                     App.GetSenseApps(true);
                 };
-                Worker.RunWorkerAsync();
+                worker.RunWorkerAsync();
             }
 
             // Always reached, even when no app could be shown.
