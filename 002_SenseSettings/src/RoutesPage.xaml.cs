@@ -25,15 +25,15 @@ namespace SenseSettings
     public partial class RoutesPage
     {
         #region internals
-        private const double MINIMUM_STARTUP_WIDHT = 0.01;
+        private const double MINIMUM_STARTUP_WIDTH = 0.01;
         private Maps.MapLayer _dotsLayer = new MapLayer();
 
         private TrackPointMonitor _trackPointMonitor;
 
         private Map _routeMap;
         private MapPolygon _accuracyRadius;
-        private GeoCoordinateCollection _coodinateCollection;
-        private GeoCoordinate _myLatitude;
+        private GeoCoordinateCollection _coordinateCollection;
+        private GeoCoordinate _myLocation;
         private double _myAccuracy;
         private bool _initialZoomDone = false;
         #endregion
@@ -145,17 +145,17 @@ namespace SenseSettings
             {
                 if (trackPoints.Count > 0)
                 {
-                    _coodinateCollection = new GeoCoordinateCollection();
+                    _coordinateCollection = new GeoCoordinateCollection();
                     foreach (var tp in trackPoints)
                     {
                         var point = new GeoCoordinate(tp.Position.Latitude, tp.Position.Longitude);
-                        _coodinateCollection.Add(point);
+                        _coordinateCollection.Add(point);
                     }
-                    var rectangle = LocationRectangle.CreateBoundingRectangle(_coodinateCollection);
+                    var rectangle = LocationRectangle.CreateBoundingRectangle(_coordinateCollection);
                     // A route that barely moves gives a very narrow bounding box, and SetView
                     // would zoom in too far. Widening by 0.005 on each side makes it at least 0.01
                     // degrees wide.
-                    if (rectangle.WidthInDegrees < MINIMUM_STARTUP_WIDHT)
+                    if (rectangle.WidthInDegrees < MINIMUM_STARTUP_WIDTH)
                     {
                         rectangle.West -= 0.005;
                         rectangle.East += 0.005;
@@ -176,12 +176,11 @@ namespace SenseSettings
             _meLayer = new MapLayer();
             _routeMap.Layers.Add(_meLayer);
 
-            Geolocator geolocator = new Geolocator();
-            _geolocator = geolocator;
+            _geolocator = new Geolocator();
             // Reports after 1 m of movement; the interval is in milliseconds.
-            geolocator.MovementThreshold = 1;
-            geolocator.ReportInterval = 5;
-            geolocator.PositionChanged += PositionChanged;
+            _geolocator.MovementThreshold = 1;
+            _geolocator.ReportInterval = 5;
+            _geolocator.PositionChanged += PositionChanged;
 
             LayoutRoot.Visibility = Visibility.Visible;
         }
@@ -192,16 +191,16 @@ namespace SenseSettings
          */
         private void DrawDotsEx()
         {
-            if (_coodinateCollection != null && _coodinateCollection.Count > 0)
+            if (_coordinateCollection != null && _coordinateCollection.Count > 0)
             {
                 GeoCoordinate last = null;
                 double heading = double.NaN;
                 double lastHeading = double.NaN;
-                foreach (var c in _coodinateCollection)
+                foreach (var c in _coordinateCollection)
                 {
                     if (last != null)
                     {
-                        heading = getHeading(last, c).ToDegree();
+                        heading = GetHeading(last, c).ToDegree();
                         if (!double.IsNaN(lastHeading))
                         {
                             double deltaHeading = heading - lastHeading;
@@ -226,9 +225,9 @@ namespace SenseSettings
                     last = c;
                 }
                 // For a single point the start dot already covers it, so no end dot is drawn.
-                if (_coodinateCollection.Count > 1)
+                if (_coordinateCollection.Count > 1)
                 {
-                    DrawDot(_dotsLayer, _coodinateCollection.Last());
+                    DrawDot(_dotsLayer, _coordinateCollection.Last());
                 }
             }
         }
@@ -236,7 +235,7 @@ namespace SenseSettings
         /**
          * Calculates the heading from a:to
          */
-        public static double getHeading(GeoCoordinate startPoint, GeoCoordinate endPoint)
+        public static double GetHeading(GeoCoordinate startPoint, GeoCoordinate endPoint)
         {
             // Latitude difference goes first into Atan2, so the result is measured from east,
             // counter-clockwise, in plain degree space with no cos(latitude) scaling. It only
@@ -277,15 +276,15 @@ namespace SenseSettings
          */
         private void DrawRoute()
         {
-            if (_coodinateCollection != null &&_coodinateCollection.Count > 0)
+            if (_coordinateCollection != null &&_coordinateCollection.Count > 0)
             {
-                var poliline = new MapPolyline
+                var polyline = new MapPolyline
                 {
                     StrokeColor = Color.FromArgb(200, 102, 164, 205),
                     StrokeThickness = 5.2,
-                    Path = _coodinateCollection
+                    Path = _coordinateCollection
                 };
-                _routeMap.MapElements.Add(poliline);
+                _routeMap.MapElements.Add(polyline);
             }
         }
 
@@ -294,10 +293,10 @@ namespace SenseSettings
          */
         private void ShowMyLocationButtonTapped(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            if (_myLatitude != null)
+            if (_myLocation != null)
             {
                 // The view is 0.01 degrees wide, the same as the minimum startup width.
-                LocationRectangle mylocation = new LocationRectangle(_myLatitude, MINIMUM_STARTUP_WIDHT, 0);
+                LocationRectangle mylocation = new LocationRectangle(_myLocation, MINIMUM_STARTUP_WIDTH, 0);
                 _routeMap.SetView(mylocation, MapAnimationKind.Parabolic);
             }
         }
@@ -307,7 +306,7 @@ namespace SenseSettings
          */
         private void PositionChanged(Geolocator sender, PositionChangedEventArgs args)
         {
-            _myLatitude = new GeoCoordinate(args.Position.Coordinate.Point.Position.Latitude, args.Position.Coordinate.Point.Position.Longitude);
+            _myLocation = new GeoCoordinate(args.Position.Coordinate.Point.Position.Latitude, args.Position.Coordinate.Point.Position.Longitude);
             // Accuracy comes in metres. Dividing by 1000 gives km, which matches the km earth
             // radius in GetRadiusPolygon. Example: 50 m becomes 0.05.
             _myAccuracy = args.Position.Coordinate.Accuracy / 1000.0;
@@ -322,9 +321,9 @@ namespace SenseSettings
 
                     // Centres on the user only once, and only when there is no route; otherwise
                     // the route view set in OnNavigatedTo is kept.
-                    if (!_initialZoomDone && (_coodinateCollection == null || _coodinateCollection.Count == 0))
+                    if (!_initialZoomDone && (_coordinateCollection == null || _coordinateCollection.Count == 0))
                     {
-                        LocationRectangle mylocation = new LocationRectangle(_myLatitude, MINIMUM_STARTUP_WIDHT, 0);
+                        LocationRectangle mylocation = new LocationRectangle(_myLocation, MINIMUM_STARTUP_WIDTH, 0);
                         _routeMap.SetView(mylocation, MapAnimationKind.Parabolic);
                         _initialZoomDone = true;
                     }
@@ -335,7 +334,7 @@ namespace SenseSettings
         private void DrawRadius()
         {
             //Update my location
-            GeoCoordinate mylocation = new GeoCoordinate(_myLatitude.Latitude, _myLatitude.Longitude);
+            GeoCoordinate mylocation = new GeoCoordinate(_myLocation.Latitude, _myLocation.Longitude);
             // Both overlay sizes are radii in pixels: the outer ring is 28 px across and the inner
             // dot 20 px.
             var size = 14.0;
