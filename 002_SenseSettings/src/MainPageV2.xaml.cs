@@ -177,9 +177,7 @@ namespace SenseSettings
 
             var dataCollectionEnabledUi = (access == SensorGroupAccess.ACCESS_ALL);
 
-            var s = await SenseHelper.GetSettingsAsync();
-            
-            var settings   = s as MotionDataSettings;
+            var settings = await SenseHelper.GetSettingsAsync();
 
             // Location
             var locationEnabled = settings.LocationEnabled;
@@ -268,13 +266,11 @@ namespace SenseSettings
         private async void PlacesVisitedSwitch_Checked(object sender, RoutedEventArgs e)
         {
             
-            var s = await SenseHelper.GetSettingsAsync();
+            var settings = await SenseHelper.GetSettingsAsync();
 
-            var settings   = s as MotionDataSettings;
+            var locationEnabled = settings.LocationEnabled;
 
-            var data   = settings.LocationEnabled;
-
-            if (data)
+            if (locationEnabled)
             {
                 SensorGroupAccess access = SensorGroupAccess.ACCESS_NONE;
                 if (App.SenseApi.SenseInterface != null)
@@ -516,14 +512,12 @@ namespace SenseSettings
         private async void PlacesVisitedSwitch_Unchecked(object sender, RoutedEventArgs e)
         {
          
-                var s = await SenseHelper.GetSettingsAsync();
+                var settings = await SenseHelper.GetSettingsAsync();
 
-                var settings   = s as MotionDataSettings;
-
-                var data   = settings.LocationEnabled;
+                var locationEnabled = settings.LocationEnabled;
 
 
-            if (data)
+            if (locationEnabled)
             {
                 SensorGroupAccess access = SensorGroupAccess.ACCESS_NONE;
                 if (App.SenseApi.SenseInterface != null)
@@ -805,11 +799,11 @@ namespace SenseSettings
 
         private async void UpdateActivities_DoWork(object sender, DoWorkEventArgs e)
         {
-            ActivityHandler aa = new ActivityHandler();
-            aa.pp = this;
+            ActivityHandler activityHandler = new ActivityHandler();
+            activityHandler.page = this;
 
-            aa.carSupported = false;
-            aa.bikeSupported = false;
+            activityHandler.carSupported = false;
+            activityHandler.bikeSupported = false;
 
             UInt32 rc = await SenseHelper.GetSupportedApiSetAsync();
 
@@ -817,18 +811,18 @@ namespace SenseSettings
             // active tracks.
             if (rc >= 3)
             {
-                aa.carSupported = true;
+                activityHandler.carSupported = true;
 
                 if (_enableActiveTracks)
                 {
-                    aa.bikeSupported = true;
+                    activityHandler.bikeSupported = true;
                 }
             }
 
-            aa.walking = TimeSpan.Zero;
-            aa.running = TimeSpan.Zero;
-            aa.bike    = TimeSpan.Zero;
-            aa.car     = TimeSpan.Zero;
+            activityHandler.walking = TimeSpan.Zero;
+            activityHandler.running = TimeSpan.Zero;
+            activityHandler.bike    = TimeSpan.Zero;
+            activityHandler.car     = TimeSpan.Zero;
 
             IList<ActivityMonitorReading> readings = null;
             try
@@ -855,19 +849,19 @@ namespace SenseSettings
 
                     if (r.Mode == Activity.Walking)
                     {
-                        aa.walking += last - r.Timestamp;
+                        activityHandler.walking += last - r.Timestamp;
                     }
                     else if (r.Mode == Activity.Running)
                     {
-                        aa.running += last - r.Timestamp;
+                        activityHandler.running += last - r.Timestamp;
                     }
-                    else if ((aa.bikeSupported) && (r.Mode == Activity.Biking))
+                    else if ((activityHandler.bikeSupported) && (r.Mode == Activity.Biking))
                     {
-                        aa.bike += last - r.Timestamp;
+                        activityHandler.bike += last - r.Timestamp;
                     }
-                    else if ((aa.carSupported) && (r.Mode == Activity.InVehicle))
+                    else if ((activityHandler.carSupported) && (r.Mode == Activity.InVehicle))
                     {
-                        aa.car += last - r.Timestamp;
+                        activityHandler.car += last - r.Timestamp;
                     }
 
                     // Set even for activities that are not counted, so idle or unsupported
@@ -876,11 +870,11 @@ namespace SenseSettings
                 }
             }
 
-            Deployment.Current.Dispatcher.BeginInvoke(new Action(aa.UpdateActivityIcons));
+            Deployment.Current.Dispatcher.BeginInvoke(new Action(activityHandler.UpdateActivityIcons));
 
-            aa.apps = App.GetSenseApps(true);
+            activityHandler.apps = App.GetSenseApps(true);
 
-            Deployment.Current.Dispatcher.BeginInvoke(new Action(aa.UpdateAppsList));
+            Deployment.Current.Dispatcher.BeginInvoke(new Action(activityHandler.UpdateAppsList));
         }
 
         Rectangle MakeActivityAnimation(string name, double barWidth, double startWidth, Storyboard myStoryboard, Brush color)
@@ -1257,64 +1251,64 @@ namespace SenseSettings
 
             public IList<Package> apps = null;
 
-            public MainPageV2 pp;
+            public MainPageV2 page;
 
             public void UpdateActivityIcons()
             {
                 // Stop any running animations
-                pp.ActivityiconStoryboard.Stop();
-                pp.ActivitybarStoryboard.Stop();
+                page.ActivityiconStoryboard.Stop();
+                page.ActivitybarStoryboard.Stop();
                 // Clears the bar animations from the previous run before new ones are built, so
                 // each redraw starts from an empty storyboard.
-                pp.ActivitybarStoryboard.Children.Clear();
+                page.ActivitybarStoryboard.Children.Clear();
 
                 TimeSpan tot = walking + running;
                 if (bikeSupported)
                 {
                     tot += bike;
-                    pp.BicycleIcon.Visibility = System.Windows.Visibility.Visible;
+                    page.BicycleIcon.Visibility = System.Windows.Visibility.Visible;
                     // Without cycling, the driving icon moves into column 2 and its pop-in starts
                     // at 400 ms, straight after running, so no gap is left.
-                    Grid.SetColumn(pp.CarIcon, 3);
-                    pp.CarAnimationX.BeginTime = TimeSpan.FromMilliseconds(600);
-                    pp.CarAnimationY.BeginTime = TimeSpan.FromMilliseconds(600);
+                    Grid.SetColumn(page.CarIcon, 3);
+                    page.CarAnimationX.BeginTime = TimeSpan.FromMilliseconds(600);
+                    page.CarAnimationY.BeginTime = TimeSpan.FromMilliseconds(600);
                 }
                 else
                 {
-                    pp.BicycleIcon.Visibility = System.Windows.Visibility.Collapsed;
-                    Grid.SetColumn(pp.CarIcon, 2);
-                    pp.CarAnimationX.BeginTime = TimeSpan.FromMilliseconds(400);
-                    pp.CarAnimationY.BeginTime = TimeSpan.FromMilliseconds(400);
+                    page.BicycleIcon.Visibility = System.Windows.Visibility.Collapsed;
+                    Grid.SetColumn(page.CarIcon, 2);
+                    page.CarAnimationX.BeginTime = TimeSpan.FromMilliseconds(400);
+                    page.CarAnimationY.BeginTime = TimeSpan.FromMilliseconds(400);
                 }
                 if (carSupported)
                 {
-                    pp.CarIcon.Visibility = System.Windows.Visibility.Visible;
+                    page.CarIcon.Visibility = System.Windows.Visibility.Visible;
                     tot += car;
                 }
                 else
                 {
-                    pp.CarIcon.Visibility = System.Windows.Visibility.Collapsed;
+                    page.CarIcon.Visibility = System.Windows.Visibility.Collapsed;
                 }
 
-                Brush disabled = pp.Resources["PhoneForegroundBrush"] as Brush;
+                Brush disabled = page.Resources["PhoneForegroundBrush"] as Brush;
                 double disabledOpacity = 0.3;
 
                 // Leaves the canvas width minus 8 for the bars.
-                double lineWidth = pp.ActivityCanvas.ActualWidth - 8;
+                double lineWidth = page.ActivityCanvas.ActualWidth - 8;
 
                 // Each bar gets a share of the width equal to its share of the total time. For
                 // example, 3 h walking and 1 h running on a 400 px line give 300 px and 100 px.
                 if (tot.TotalSeconds > 0f)
                 {
-                    pp.ActivityCanvas.Children.Clear();
+                    page.ActivityCanvas.Children.Clear();
 
                     // Walking
                     double barWidth = (walking.TotalSeconds / tot.TotalSeconds) * lineWidth;
 
                     if (walking.Ticks == 0)
                     {
-                        pp.WalkingIcon.Opacity = 1;
-                        pp.WalkingRect.Fill = pp.Resources["WalkBrush"] as Brush;
+                        page.WalkingIcon.Opacity = 1;
+                        page.WalkingRect.Fill = page.Resources["WalkBrush"] as Brush;
                     }
                     else
                     {
@@ -1323,11 +1317,11 @@ namespace SenseSettings
                         if (barWidth < 2)
                             barWidth = 2;
 
-                        pp.WalkingIcon.Opacity = 1;
-                        pp.WalkingRect.Fill = pp.Resources["WalkBrush"] as Brush;
+                        page.WalkingIcon.Opacity = 1;
+                        page.WalkingRect.Fill = page.Resources["WalkBrush"] as Brush;
 
-                        Rectangle walkingBar = pp.MakeActivityAnimation("walkingRect", barWidth, 0, pp.ActivitybarStoryboard, pp.Resources["WalkBrush"] as Brush);
-                        pp.ActivityCanvas.Children.Add(walkingBar);
+                        Rectangle walkingBar = page.MakeActivityAnimation("walkingRect", barWidth, 0, page.ActivitybarStoryboard, page.Resources["WalkBrush"] as Brush);
+                        page.ActivityCanvas.Children.Add(walkingBar);
                     }
 
                     // Bars are laid left to right: walking, running, cycling, then driving. Each
@@ -1340,19 +1334,19 @@ namespace SenseSettings
 
                     if (running.Ticks == 0)
                     {
-                        pp.RunningIcon.Opacity = 1;
-                        pp.RunningRect.Fill = pp.Resources["RunBrush"] as Brush;
+                        page.RunningIcon.Opacity = 1;
+                        page.RunningRect.Fill = page.Resources["RunBrush"] as Brush;
                     }
                     else
                     {
                         if (barWidth < 2)
                             barWidth = 2;
 
-                        pp.RunningIcon.Opacity = 1;
-                        pp.RunningRect.Fill = pp.Resources["RunBrush"] as Brush;
+                        page.RunningIcon.Opacity = 1;
+                        page.RunningRect.Fill = page.Resources["RunBrush"] as Brush;
 
-                        Rectangle runningBar = pp.MakeActivityAnimation("runningRect", barWidth, startWidth, pp.ActivitybarStoryboard, pp.Resources["RunBrush"] as Brush);
-                        pp.ActivityCanvas.Children.Add(runningBar);
+                        Rectangle runningBar = page.MakeActivityAnimation("runningRect", barWidth, startWidth, page.ActivitybarStoryboard, page.Resources["RunBrush"] as Brush);
+                        page.ActivityCanvas.Children.Add(runningBar);
                     }
 
                     startWidth += barWidth;
@@ -1365,19 +1359,19 @@ namespace SenseSettings
 
                         if (bike.Ticks == 0)
                         {
-                            pp.BicycleIcon.Opacity = 1;
-                            pp.BicycleRect.Fill = pp.Resources["BikeBrush"] as Brush;
+                            page.BicycleIcon.Opacity = 1;
+                            page.BicycleRect.Fill = page.Resources["BikeBrush"] as Brush;
                         }
                         else
                         {
                             if (barWidth < 2)
                                 barWidth = 2;
 
-                            pp.BicycleIcon.Opacity = 1;
-                            pp.BicycleRect.Fill = pp.Resources["BikeBrush"] as Brush;
+                            page.BicycleIcon.Opacity = 1;
+                            page.BicycleRect.Fill = page.Resources["BikeBrush"] as Brush;
 
-                            Rectangle bikeBar = pp.MakeActivityAnimation("bicycleRect", barWidth, startWidth, pp.ActivitybarStoryboard, pp.Resources["BikeBrush"] as Brush);
-                            pp.ActivityCanvas.Children.Add(bikeBar);
+                            Rectangle bikeBar = page.MakeActivityAnimation("bicycleRect", barWidth, startWidth, page.ActivitybarStoryboard, page.Resources["BikeBrush"] as Brush);
+                            page.ActivityCanvas.Children.Add(bikeBar);
                         }
 
                         startWidth += barWidth;
@@ -1390,62 +1384,62 @@ namespace SenseSettings
 
                         if (car.Ticks == 0)
                         {
-                            pp.CarIcon.Opacity = 1;
-                            pp.CarRect.Fill = pp.Resources["CarBrush"] as Brush;
+                            page.CarIcon.Opacity = 1;
+                            page.CarRect.Fill = page.Resources["CarBrush"] as Brush;
                         }
                         else
                         {
                             if (barWidth < 2)
                                 barWidth = 2;
 
-                            pp.CarIcon.Opacity = 1;
-                            pp.CarRect.Fill = pp.Resources["CarBrush"] as Brush;
+                            page.CarIcon.Opacity = 1;
+                            page.CarRect.Fill = page.Resources["CarBrush"] as Brush;
 
-                            Rectangle carBar = pp.MakeActivityAnimation("carRect", barWidth, startWidth, pp.ActivitybarStoryboard, pp.Resources["CarBrush"] as Brush);
-                            pp.ActivityCanvas.Children.Add(carBar);
+                            Rectangle carBar = page.MakeActivityAnimation("carRect", barWidth, startWidth, page.ActivitybarStoryboard, page.Resources["CarBrush"] as Brush);
+                            page.ActivityCanvas.Children.Add(carBar);
                         }
                     }
                 }
                 else
                 {
-                    pp.WalkingIcon.Opacity = disabledOpacity;
-                    pp.WalkingRect.Fill = disabled;
+                    page.WalkingIcon.Opacity = disabledOpacity;
+                    page.WalkingRect.Fill = disabled;
 
-                    pp.RunningIcon.Opacity = disabledOpacity;
-                    pp.RunningRect.Fill = disabled;
+                    page.RunningIcon.Opacity = disabledOpacity;
+                    page.RunningRect.Fill = disabled;
 
-                    pp.BicycleIcon.Opacity = disabledOpacity;
-                    pp.BicycleRect.Fill = disabled;
+                    page.BicycleIcon.Opacity = disabledOpacity;
+                    page.BicycleRect.Fill = disabled;
 
-                    pp.CarIcon.Opacity = disabledOpacity;
-                    pp.CarRect.Fill = disabled;
+                    page.CarIcon.Opacity = disabledOpacity;
+                    page.CarRect.Fill = disabled;
 
                     // With no recorded time, one bar at reduced opacity fills the whole line and
                     // all icons are dimmed.
                     double barWidth = lineWidth;
 
-                    var nodataBar = pp.MakeActivityAnimation("nodataRect", barWidth, 0, pp.ActivitybarStoryboard, disabled);
+                    var nodataBar = page.MakeActivityAnimation("nodataRect", barWidth, 0, page.ActivitybarStoryboard, disabled);
 
                     nodataBar.Opacity = disabledOpacity;
-                    pp.ActivityCanvas.Children.Clear();
-                    pp.ActivityCanvas.Children.Add(nodataBar);
+                    page.ActivityCanvas.Children.Clear();
+                    page.ActivityCanvas.Children.Add(nodataBar);
                 }
 
                 // Removed first, so that every refresh leaves one Completed handler and the icon
                 // storyboard is begun once.
-                pp.ActivitybarStoryboard.Completed -= pp.ActivitybarStoryboard_Completed;
-                pp.ActivitybarStoryboard.Completed += pp.ActivitybarStoryboard_Completed;
+                page.ActivitybarStoryboard.Completed -= page.ActivitybarStoryboard_Completed;
+                page.ActivitybarStoryboard.Completed += page.ActivitybarStoryboard_Completed;
 
-                pp.ActivitybarStoryboard.Begin();
+                page.ActivitybarStoryboard.Begin();
             }
 
             public void UpdateAppsList()
             {
-                pp.AppsNum.Text = AppResources.NLMotionDataAppsInstalled.Replace("{0}", apps.Count.ToString());
+                page.AppsNum.Text = AppResources.NLMotionDataAppsInstalled.Replace("{0}", apps.Count.ToString());
                 // Removed first, so that every refresh leaves one handler and a tap opens the
                 // apps page once.
-                pp.AppsPanel.Tap -= pp.AppsButton_Click;
-                pp.AppsPanel.Tap += pp.AppsButton_Click;
+                page.AppsPanel.Tap -= page.AppsButton_Click;
+                page.AppsPanel.Tap += page.AppsButton_Click;
             }
         }
     }
