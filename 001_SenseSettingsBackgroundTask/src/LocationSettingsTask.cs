@@ -22,28 +22,28 @@ namespace SenseSettingsBackgroundTask
             {
                 MotionDataSettings motionDataSettings = await SenseHelper.GetSettingsAsync();
 
-                bool locationSettings = motionDataSettings.LocationEnabled;
+                bool locationEnabled = motionDataSettings.LocationEnabled;
                 var localSettings = Windows.Storage.ApplicationData.Current.LocalSettings;
 
                 // The value of "Location" key has been stored into localsettings when user that turned off the location Sense 
                 if (localSettings.Values.ContainsKey("Location"))
                 {
-                    bool tmpPlacesEnabled = (bool)localSettings.Values["Location"];
+                    bool storedLocationEnabled = (bool)localSettings.Values["Location"];
 
                     // Only a real change of the setting triggers anything; repeated runs with the
                     // same value do nothing.
-                    if (tmpPlacesEnabled != locationSettings)
+                    if (storedLocationEnabled != locationEnabled)
                     {
                         // Stored before the toast so that a failure while notifying does not
                         // repeat the same notice on the next run.
-                        localSettings.Values["Location"] = locationSettings;
+                        localSettings.Values["Location"] = locationEnabled;
 
                         if (motionDataSettings.PlacesVisited)
                         {
                             // Send a toast regarding Location Places
                             HandleSenseApiStateChangedTrigger();
 
-                            string tileUpdate = (locationSettings ? ToastHelper.ToastUtils.GetPlacesEnabledText() : ToastHelper.ToastUtils.GetPlacesDisabledText());
+                            string tileUpdate = (locationEnabled ? ToastHelper.ToastUtils.GetPlacesEnabledText() : ToastHelper.ToastUtils.GetPlacesDisabledText());
                             // The tile id is the app id wrapped in braces.
                             ServiceUpdaterComponent.TileUpdater.UpdateTile("{" + Windows.ApplicationModel.Store.CurrentApp.AppId.ToString() + "}", ToastHelper.ToastUtils.GetTileXml(tileUpdate));
                         }
@@ -53,7 +53,7 @@ namespace SenseSettingsBackgroundTask
                 {
                     // Creating "Location" key in local settings
                     // Later, we use this value for comparison in above code and decide if we need to send the toast or not
-                    localSettings.Values["Location"] = locationSettings;
+                    localSettings.Values["Location"] = locationEnabled;
                 }
             }
             catch (Exception)

@@ -50,10 +50,10 @@ namespace SenseSettingsBackgroundTask
                                 // The date is stored as a FILETIME tick count in string form; a
                                 // missing or malformed value throws and is ignored, leaving the
                                 // key in place.
-                                DateTime saved_date = DateTime.FromFileTime(long.Parse(date));
+                                DateTime savedDate = DateTime.FromFileTime(long.Parse(date));
                                 // Example: a version change saved on day 10 is acted on by the
                                 // first run after day 12 at the same time.
-                                if (saved_date.AddDays(2) < DateTime.Now)
+                                if (savedDate.AddDays(2) < DateTime.Now)
                                 {
                                     // Date has passed, cleanup values and show toast
                                     localSettings.Values.Remove(SENSE_SERVICE_UPDATE_DATE);
@@ -78,11 +78,11 @@ namespace SenseSettingsBackgroundTask
                             if (localSettings.Values.ContainsKey(SENSE_SERVICE_VERSION))
                             {
                                 // SenseServiceVersion already saved, check if different
-                                string ss_version = localSettings.Values[SENSE_SERVICE_VERSION] as string;
+                                string savedVersion = localSettings.Values[SENSE_SERVICE_VERSION] as string;
 
                                 // Nothing here writes SENSE_SERVICE_VERSION, so this branch only
                                 // acts on a value stored elsewhere.
-                                if (!ss_version.Equals(version.ServiceVersion))
+                                if (!savedVersion.Equals(version.ServiceVersion))
                                 {
                                     // Is different, save date
                                     localSettings.Values[SENSE_SERVICE_UPDATE_DATE] = DateTime.Now.ToFileTime().ToString();

@@ -118,11 +118,11 @@ namespace SenseSettings
 
             // Pending service updates are installed before any state is read. If something was
             // installed, the restart prompt has already been shown by the time this returns.
-            var sense_status = await HandleServiceMarketplaceUpdate();
+            var marketplaceUpdateStatus = await HandleServiceMarketplaceUpdate();
 
-            if (sense_status.IsUpdated)
+            if (marketplaceUpdateStatus.IsUpdated)
             {
-                var local_settings = ApplicationData.Current.LocalSettings;
+                var localSettings = ApplicationData.Current.LocalSettings;
                 APIVersion apiVersion;
                 uint retVal;
                 retVal = App.SenseApi.SenseInterface.GetAPIVersion(out apiVersion);
@@ -130,7 +130,7 @@ namespace SenseSettings
                 // when the version query succeeds (0).
                 if (retVal == 0)
                 {
-                    local_settings.Values[SENSE_SERVICE_VERSION] = apiVersion.ServiceVersion;
+                    localSettings.Values[SENSE_SERVICE_VERSION] = apiVersion.ServiceVersion;
                     await RegisterTimedBackgroundTask(FUE_TIMEOUT, FUE_TASK_NAME, FUE_ENTRY_POINT);
                 }
             }
@@ -140,7 +140,7 @@ namespace SenseSettings
                 UnregisterBackgroundTask(FUE_TASK_NAME);
             }
             // The phone is rebooting, so the page is not populated.
-            if (sense_status.IsRestartRequired)
+            if (marketplaceUpdateStatus.IsRestartRequired)
             {
                 return;
             }
@@ -859,7 +859,7 @@ namespace SenseSettings
             {
                 using (DeviceToolkitClient client = new DeviceToolkitClient())
                 {
-                    System.Nullable<int> response = null;
+                    int? response = null;
                     do
                     {
                         _showingDialog = true;
